@@ -189,9 +189,9 @@ namespace TELTATRO.WindowsServiceKit
             }
             catch (Exception x)
             {
-                string sa = String.Format("Failed to start service: {0}", x.Message);
-                AddToEventLog(sa);
-                ExecContext.AddToTorbeTraInternalEventLog(sa);
+                string lMessage = String.Format("Failed to start service: {0}", x.Message);
+                AddToEventLog(lMessage);
+                ExecContext.AddToTorbeTraInternalEventLog(lMessage);
             }
             //timer starts loop when stopped or started.
             if(EnableTimer)
