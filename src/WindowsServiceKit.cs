@@ -230,8 +230,7 @@ namespace TELTATRO.WindowsServiceKit
             lApplicationData.AppendFolder(RegistryRoot);
             Url.UserApplicationDataPath = lApplicationData;
 
-            Url lPersonal = new Url(System.Environment.SpecialFolder.Personal);
-            Url.UserDocumentsPath = lPersonal;
+            Url.UserDocumentsPath = new Url(System.Environment.SpecialFolder.Personal);
 
             Url lInstalledApplicationDataPath = new Url(System.Environment.SpecialFolder.CommonApplicationData);
             lInstalledApplicationDataPath.AppendFolder(Company);
@@ -256,10 +255,9 @@ namespace TELTATRO.WindowsServiceKit
             this.ServiceName = Title;
             InitShared();
             AddToEventLog("Initializing service...");
-            ServiceBase[] ServicesToRun = new ServiceBase[] { this };
             // Run blocks until the service stops. Everything above, including InitShared, happens
             // before OnStart is called.
-            ServiceBase.Run(ServicesToRun);
+            ServiceBase.Run(new ServiceBase[] { this });
         }
 
         protected void AddToEventLog(string message)
